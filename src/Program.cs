@@ -40,7 +40,7 @@ namespace NativeHost.Signer
             var config = new NLog.Config.LoggingConfiguration();
             var basePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var logfile = new NLog.Targets.FileTarget("logfile") { FileName = basePath + @"\hostsigner-log.txt" };
-            var logconsole = new NLog.Targets.ConsoleTarget("logconsole");
+            var logconsole = new NLog.Targets.ConsoleTarget("logconsole") { Error = true };
             // Rules for mapping loggers to targets            
             config.AddRule(LogLevel.Warn, LogLevel.Fatal, logconsole);
             config.AddRule(LogLevel.Debug, LogLevel.Debug, logfile);
