@@ -17,19 +17,24 @@ namespace NativeHost.Signer
             object isVisible = true;
             object fileName = input;
 
-            Document doc = word.Documents.Open(fileName, missing, readOnly, missing, missing,
-                missing, missing,
-                missing, missing, missing, missing, isVisible, missing, missing,
-                missing, missing);
-            doc.Activate();
+            try
+            {
+                Document doc = word.Documents.Open(fileName, missing, readOnly, missing, missing,
+                    missing, missing,
+                    missing, missing, missing, missing, isVisible, missing, missing,
+                    missing, missing);
+                doc.Activate();
 
-            doc.ExportAsFixedFormat(output, WdExportFormat.wdExportFormatPDF, false,
-                WdExportOptimizeFor.wdExportOptimizeForPrint, WdExportRange.wdExportAllDocument, 0, 0,
-                WdExportItem.wdExportDocumentContent, false, true,
-                WdExportCreateBookmarks.wdExportCreateWordBookmarks, true, true, true);
-
-            word.Quit(WdSaveOptions.wdDoNotSaveChanges, missing, missing);
-            word.Dispose();
+                doc.ExportAsFixedFormat(output, WdExportFormat.wdExportFormatPDF, false,
+                    WdExportOptimizeFor.wdExportOptimizeForPrint, WdExportRange.wdExportAllDocument, 0, 0,
+                    WdExportItem.wdExportDocumentContent, false, true,
+                    WdExportCreateBookmarks.wdExportCreateWordBookmarks, true, true, true);
+            }
+            finally
+            {
+                word.Quit(WdSaveOptions.wdDoNotSaveChanges, missing, missing);
+                word.Dispose();
+            }
 
             return true;
         }

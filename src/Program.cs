@@ -73,6 +73,11 @@ namespace NativeHost.Signer
                     break;
                 case "CERT":
                     var jCert = Certificate.Select();
+                    if (jCert == null)
+                    {
+                        msg["result"] = "Certificado não selecionado.";
+                        break;
+                    }
                     msg["thumbPrint"] = jCert["thumbPrint"];
                     msg["certData"] = jCert["publicKey"];
                     msg["result"] = "ok";
@@ -104,7 +109,7 @@ namespace NativeHost.Signer
                                 if (!File.Exists(destFile))
                                 {
                                     logger.Error("Arquivo '{0}', não foi encontrado", destFile);
-                                    msg["result"] = "Arquivo para conversão não foi encontrado.";
+                                    msg["response"] = "Arquivo para conversão não foi encontrado.";
                                     msg["result"] = "error";
                                     return;
                                 }
@@ -130,7 +135,7 @@ namespace NativeHost.Signer
                             {
                                 logger.Error("Erro baixando/enviando arquivos:{0}", e.ToString());
                                 msg["response"] = e.ToString();
-                                msg["result"] = "ok";
+                                msg["result"] = "error";
                             }
                         }
                     }).Wait();
@@ -164,16 +169,13 @@ namespace NativeHost.Signer
             var buffer = new byte[4];
             stdin.Read(buffer, 0, 4);
             int length = BitConverter.ToInt32(buffer, 0);
-            var inputBuffer = new char[length];
-            using (var sr = new StreamReader(stdin))
+            var inputBuffer = new byte[length];
+            for (int read = 0, n; read < length; read += n)
             {
-                while (sr.Peek() >= 0)
-                {
-                    sr.Read(inputBuffer, 0, inputBuffer.Length);
-                }
+                if ((n = stdin.Read(inputBuffer, read, length - read)) == 0) break;
             }
 
-            JObject json = JsonConvert.DeserializeObject<JObject>(new string(inputBuffer));
+            JObject json = JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(inputBuffer));
             return json;
         }
 

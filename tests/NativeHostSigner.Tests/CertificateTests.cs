@@ -70,6 +70,15 @@ namespace NativeHost.Signer.Tests
         }
 
         [Fact]
+        public void CertAnswersAndGoesOnWhenNoCertificateIsPicked()
+        {
+            var host = new Host(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+
+            Assert.Equal("Certificado não selecionado.", (string)host.Send(new { type = "CERT" })["result"]);
+            Assert.Equal("ok", (string)host.Send(new { type = "ECHO" })["result"]);
+        }
+
+        [Fact]
         public void SignSignsSha256OfTheGivenBytesWithTheCertificateKey()
         {
             var reply = new Host(store.ConfigHome).Send(new { type = "SIGN", cert = store.Valid.Thumbprint.ToLower(), hash = "1,2,3,-128,127" });

@@ -37,6 +37,7 @@ namespace NativeHost.Signer.Tests
                     Assert.Equal(new FileInfo(pdf).Length, (long)answer["bytes"]);
 
                     var missing = host.Send(new { type = "CONVERT_DOC_2_PDF", empresa = "7", idCorresp = "42", usuario = "maria", origin, fileName = origin + "/falta.docx", nonce = "n-3" });
+                    Assert.Equal("error", (string)missing["result"]);
                     Assert.Contains("404", (string)missing["response"]);
                     Assert.Equal("n-3", (string)missing["nonce"]);
                     Assert.Equal(0, host.Close());

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -27,20 +28,28 @@ namespace NativeHost.Signer.Tests
             process = Process.Start(start);
         }
 
-        public JObject Send(object message)
+        public JObject Send(object message) => SendAll(message)[0];
+
+        // Writes all the messages at once, before reading any reply.
+        public JObject[] SendAll(params object[] messages)
         {
-            var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message));
+            var frames = new MemoryStream();
+            foreach (var message in messages)
+            {
+                var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message));
+                frames.Write(BitConverter.GetBytes(bytes.Length), 0, 4);
+                frames.Write(bytes, 0, bytes.Length);
+            }
             var stdin = process.StandardInput.BaseStream;
-            stdin.Write(BitConverter.GetBytes(bytes.Length), 0, 4);
-            stdin.Write(bytes, 0, bytes.Length);
+            frames.WriteTo(stdin);
             stdin.Flush();
-            var reply = Task.Run(() => Encoding.UTF8.GetString(ReadExactly(BitConverter.ToInt32(ReadExactly(4), 0))));
-            if (!reply.Wait(TimeSpan.FromMinutes(1)))
+            var replies = Task.Run(() => messages.Select(m => JObject.Parse(Encoding.UTF8.GetString(ReadExactly(BitConverter.ToInt32(ReadExactly(4), 0))))).ToArray());
+            if (!replies.Wait(TimeSpan.FromMinutes(1)))
             {
                 process.Kill();
                 throw new TimeoutException("no whole reply from the host");
             }
-            return JObject.Parse(reply.Result);
+            return replies.Result;
         }
 
         public int Close()

@@ -21,6 +21,10 @@ namespace NativeHost.Signer.Tests
             Assert.Equal("NAO_EXISTE", (string)host.Send(new { type = "NAO_EXISTE" })["result"]);
             Assert.Equal("Type == null", (string)host.Send(new { nonce = "n-2" })["result"]);
 
+            var together = host.SendAll(new { type = "ECHO", nonce = "n-3" }, new { type = "ASSINATURA_CONFIÁVEL" });
+            Assert.Equal("n-3", (string)together[0]["nonce"]);
+            Assert.Equal("ASSINATURA_CONFIÁVEL", (string)together[1]["result"]);
+
             Assert.Equal(0, host.Close());
         }
     }
