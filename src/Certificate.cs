@@ -49,9 +49,9 @@ namespace NativeHost.Signer
             {
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
-                X509Certificate2Collection signerCert = store.Certificates;
+                X509Certificate2Collection storeCerts = store.Certificates;
                 X509Certificate2Collection certCollection = new X509Certificate2Collection();
-                X509Certificate2Enumerator en = signerCert.GetEnumerator();
+                X509Certificate2Enumerator en = storeCerts.GetEnumerator();
                 while (en.MoveNext())
                 {
                     var cert = en.Current;
