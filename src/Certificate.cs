@@ -110,7 +110,6 @@ namespace NativeHost.Signer
                 }
 
                 SHA256Managed sha256 = new SHA256Managed();
-                UTF8Encoding txtEnc = new UTF8Encoding();
                 var hashStringArr = hashString.Trim().Split(',');
                 var hashNewBytes = new byte[hashStringArr.Length];
                 var i = 0;
